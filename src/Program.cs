@@ -123,10 +123,8 @@ namespace RennoTra
                 // initialise, so no operation is attempted.
                 if (objQuatefenWrapper.LastError.Length == 0)
                 {
-                    bool bRet = true;
+                    bool bRet = objQuatefenWrapper.GenKey(userName, emailList);
 
-                    // bRet is fixed at true, so this branch cannot run and GenKey does nothing
-                    // beyond constructing the wrapper.
                     if (!bRet)
                     {
                         Console.WriteLine(objQuatefenWrapper.LastError);

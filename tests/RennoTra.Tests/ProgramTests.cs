@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using QuatefenAPI;
 using Xunit;
 
 namespace RennoTra.Tests
@@ -33,20 +32,13 @@ namespace RennoTra.Tests
             }
         }
 
-        private void MakeKeys(string userName, string emailList)
-        {
-            Environment.SetEnvironmentVariable("QUATEFEN_HOME", Path.Combine(strDir, "home"));
-            Assert.True(new QuatefenWrapper().GenKey(userName, emailList));
-        }
-
         [Fact]
-        public void EncryptThenRecipientDecryptRoundTrips()
+        public void GkeyThenEncryptAndRecipientDecryptRoundTrips()
         {
             byte[] arrData = { 0, 1, 2, 250, 13, 10 };
             File.WriteAllBytes(Path.Combine(strDir, "doc.bin"), arrData);
-            MakeKeys("ann", "ann@x.org");
-            Assert.Equal("No key for bob@y.org.", Run("-e", "ann@x.org", "bob@y.org", "doc.bin"));
-            MakeKeys("bob", "bob@y.org");
+            Assert.Equal("No key for ann@x.org.", Run("-e", "ann@x.org", "bob@y.org", "doc.bin"));
+            Assert.Equal("", Run("-gkey", "ann", "ann@x.org,bob@y.org"));
             Assert.Equal("doc.bin.gxk created succesfully.", Run("-e", "ann@x.org", "bob@y.org", "doc.bin"));
             Assert.Equal("doc.bin.gxk decrypted as out.bin successfully.", Run("-d", "bob@y.org", "pw", "doc.bin.gxk", "out.bin"));
             Assert.Equal(arrData, File.ReadAllBytes(Path.Combine(strDir, "out.bin")));
@@ -57,7 +49,7 @@ namespace RennoTra.Tests
         {
             string strSource = Path.Combine(strDir, "doc.txt");
             File.WriteAllText(strSource, "secret");
-            MakeKeys("team", "ann@x.org, bob@y.org; eve@z.org");
+            Run("-gkey", "team", "ann@x.org, bob@y.org; eve@z.org");
             Run("-e", "ann@x.org", "bob@y.org", "doc.txt");
             File.Delete(strSource);
             Assert.Equal("Access denied: eve@z.org may not open doc.txt.gxk.", Run("-d", "eve@z.org", "pw", "doc.txt.gxk"));
@@ -73,6 +65,7 @@ namespace RennoTra.Tests
         [InlineData("Insufficient arguments.", "-gkey", "ann")]
         [InlineData("Insufficient arguments.\r\nUsage: RennoTra -e", "-e", "ann@x.org", "bob@y.org")]
         [InlineData("Insufficient arguments.\r\nUsage: RennoTra -d", "-d", "bob@y.org", "pw")]
+        [InlineData("No e-mail address given.", "-gkey", "ann", " ; ")]
         [InlineData("File not found: none.txt", "-e", "ann@x.org", "bob@y.org", "none.txt")]
         public void PrintsTheReason(string strExpected, params string[] args)
         {
