@@ -179,7 +179,7 @@ namespace RennoTra
             return bRet;
         }
 
-        public static bool decrypt(string owner, string password, string fileName, string strDestination = "", bool bNotify = false)
+        public static bool decrypt(string identity, string password, string fileName, string strDestination = "", bool bNotify = false)
         {
             bool bRet = true;
             try
@@ -188,7 +188,7 @@ namespace RennoTra
 
                 if (objQuatefenWrapper.LastError.Length == 0)
                 {
-                    string strResult = objQuatefenWrapper.decrypt(owner, password, fileName, strDestination,bNotify);
+                    string strResult = objQuatefenWrapper.decrypt(identity, password, fileName, strDestination,bNotify);
                     // Unlike encrypt, decrypt reports an empty result as failure by returning
                     // false.
                     if (string.IsNullOrEmpty(strResult))

@@ -101,7 +101,7 @@ namespace QuatefenAPI
             }
         }
 
-        public string decrypt(string owner, string password, string fileName, string strDestination, bool bNotify)
+        public string decrypt(string identity, string password, string fileName, string strDestination, bool bNotify)
         {
             try
             {
@@ -113,7 +113,7 @@ namespace QuatefenAPI
                 {
                     return Fail("File not found: " + fileName);
                 }
-                string strIdentity = owner.Trim();
+                string strIdentity = identity.Trim();
                 string strOwner, strName;
                 byte[] arrWrapped = null, arrCipher;
                 using (BinaryReader objReader = new BinaryReader(File.OpenRead(fileName)))
