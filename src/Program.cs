@@ -52,9 +52,9 @@ namespace RennoTra
                         Console.WriteLine("Insufficient arguments.\r\nUsage: RennoTra -d <Identity emailid> <password> <gxk path> <destination file> <notify(true|false)>");
                         return;
                     }
-                    // Despite its name, this holds the protected input file, which decrypt
-                    // receives as fileName; the optional output path is args[4].
-                    string strDestFile = args[3];
+                    // The protected input file, which decrypt receives as fileName; the optional
+                    // output path is args[4].
+                    string strGxkFile = args[3];
                     bool bNotify = false;
                     if(args.Length >= 6)
                     {
@@ -73,7 +73,7 @@ namespace RennoTra
                     {
                         strDest = args[4];
                     }
-                    decrypt(args[1], args[2], strDestFile, strDest, bNotify);
+                    decrypt(args[1], args[2], strGxkFile, strDest, bNotify);
                     break;
                 default:
                     Console.WriteLine("Invalid command.");
